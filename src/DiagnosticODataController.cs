@@ -226,7 +226,7 @@ public class DiagnosticODataController : ODataController
   /// <param name="id">The diagnostic item ID.</param>
   /// <param name="parameters">The action parameters containing the priority value.</param>
   /// <returns>The updated diagnostic item or an error response.</returns>
-  [HttpPost("({id})/SetPriority")]
+  [HttpPost("{id}/SetPriority")]
   [ProducesResponseType(typeof(DiagnosticItem), StatusCodes.Status200OK)]
   [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound, MediaTypeNames.Application.ProblemJson)]
   public ActionResult<DiagnosticItem> SetPriority([FromODataUri] string id, [FromBody] ODataActionParameters parameters)
