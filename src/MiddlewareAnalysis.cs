@@ -39,19 +39,19 @@ public class AnalysisDiagnosticAdapter
     /// </summary>
     /// <param name="httpContext">The <see cref="HttpContext"/>.</param>
     /// <param name="name">The name of the middleware component.</param>
-    /// <param name="instance">The middleware instance.</param>
+    /// <param name="instanceId">The middleware instance.</param>
     /// <param name="timestamp">The timestamp.</param>
     [DiagnosticName(AspNetCoreMiddlewareStarting)]
-    public void OnMiddlewareStarting(HttpContext httpContext, string name, Guid instance, long timestamp)
+    public void OnMiddlewareStarting(HttpContext httpContext, string name, Guid instanceId, long timestamp)
     {
         // DiagnosticAdapter fills these parameters by name from the event payload. Renaming
-        // httpContext, name, instance, timestamp, duration or exception leaves that value unbound.
+        // httpContext, name, instanceId, timestamp, duration or exception leaves that value unbound.
         // Duration is 0 because the starting event carries none.
         MiddlewareAnalysisLog log = new()
         {
             Name = name,
             Path = httpContext.Request.Path,
-            Instance = instance,
+            Instance = instanceId,
             Timestamp = timestamp,
             Duration = 0
         };
@@ -70,7 +70,7 @@ public class AnalysisDiagnosticAdapter
     /// <param name="exception">The <see cref="Exception"/>.</param>
     /// <param name="httpContext">The <see cref="HttpContext"/>.</param>
     /// <param name="name">The name of the middleware component.</param>
-    /// <param name="instance">The middleware instance.</param>
+    /// <param name="instanceId">The middleware instance.</param>
     /// <param name="timestamp">The timestamp.</param>
     /// <param name="duration">The duration the middleware ran.</param>
     [DiagnosticName(AspNetCoreMiddlewareException)]
@@ -78,7 +78,7 @@ public class AnalysisDiagnosticAdapter
         Exception exception,
         HttpContext httpContext,
         string name,
-        Guid instance,
+        Guid instanceId,
         long timestamp,
         long duration
     )
@@ -87,7 +87,7 @@ public class AnalysisDiagnosticAdapter
         {
             Name = name,
             Path = httpContext.Request.Path,
-            Instance = instance,
+            Instance = instanceId,
             Timestamp = timestamp,
             Duration = duration
         };
@@ -102,14 +102,14 @@ public class AnalysisDiagnosticAdapter
     /// </summary>
     /// <param name="httpContext">The <see cref="HttpContext"/>.</param>
     /// <param name="name">The name of the middleware component.</param>
-    /// <param name="instance">The middleware instance.</param>
+    /// <param name="instanceId">The middleware instance.</param>
     /// <param name="timestamp">The timestamp.</param>
     /// <param name="duration">The duration the middleware ran.</param>
     [DiagnosticName(AspNetCoreMiddlewareFinished)]
     public void OnMiddlewareFinished(
         HttpContext httpContext,
         string name,
-        Guid instance,
+        Guid instanceId,
         long timestamp,
         long duration
     )
@@ -118,7 +118,7 @@ public class AnalysisDiagnosticAdapter
         {
             Name = name,
             Path = httpContext.Request.Path,
-            Instance = instance,
+            Instance = instanceId,
             Timestamp = timestamp,
             Duration = duration
         };
