@@ -7,11 +7,8 @@ namespace Jalnovik.ComponentModel.DataAnnotations;
 /// <summary>
 /// Valid when the value is null, or a string that parses as a <see cref="Guid"/> in the given format.
 /// </summary>
-[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Parameter)]
-public sealed class GuidStringAttribute(string format) : ValidationAttribute("The {0} field must be a Guid in the format \"" + format + "\".")
+public sealed class GuidStringAttribute(string format) : ValidationAttribute
 {
-    public string Format { get; } = format;
-
     public override bool IsValid(object? value) =>
-        value is null || (value is string text && Guid.TryParseExact(text, Format, out _));
+        value is null || (value is string text && Guid.TryParseExact(text, format, out _));
 }
