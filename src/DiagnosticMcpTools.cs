@@ -141,7 +141,7 @@ public sealed class DiagnosticMcpTools
         ReadOnly = true, Idempotent = true, Destructive = false
     ),
     Description("Always fails with an invalid-operation error, to check how a tool error reaches the client. Changes no data.")]
-    public void ThrowInvalidOperation() => throw new McpException(
+    public void ThrowInvalidOperation() => throw new InvalidOperationException(
         "This invalid operation exception has been threw from application"
     );
 

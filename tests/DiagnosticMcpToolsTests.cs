@@ -36,7 +36,8 @@ public sealed class DiagnosticMcpToolsTests(ExampleHost host)
         await using var client = await Connect();
         var result = await client.CallToolAsync(DiagnosticMcpToolNames.ThrowInvalidOperation);
         Assert.True(result.IsError);
-        Assert.Contains("This invalid operation exception has been threw from application", Text(result));
+        // A real bug's message stays on the server; the client gets the opaque tool error.
+        Assert.Equal($"An error occurred invoking '{DiagnosticMcpToolNames.ThrowInvalidOperation}'.", Text(result));
     }
 
     [Fact]
