@@ -175,7 +175,9 @@ public class DiagnosticODataController : ODataController
       }
 
     // Only the properties present in the body are copied, and they are written onto the stored
-    // instance itself. The list therefore needs no write here.
+    // instance itself. The list therefore needs no write here. An id in the body is set back to
+    // the stored one, so a patch cannot move an item to a different id.
+    delta.TrySetPropertyValue(nameof(DiagnosticItem.Id), item.Id);
     delta.Patch(item);
     this.logger.LogInfo($"Patched diagnostic item with ID: {id}");
     return this.Updated(item);
