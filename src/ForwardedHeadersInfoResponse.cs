@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+
 namespace Jalnovik.DevTools.AspNetCore
 {
     /// <summary>
@@ -9,18 +11,18 @@ namespace Jalnovik.DevTools.AspNetCore
     /// <remarks>
     /// Kept out of code coverage because the type only carries data.
     /// </remarks>
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    [ExcludeFromCodeCoverage]
     public sealed record ForwardedHeadersInfoResponse
     {
         /// <summary>The connection as the middleware processed it.</summary>
-        public global::Jalnovik.DevTools.AspNetCore.ForwardedHeadersInfoResponse.ProcessedConnectionInfo ProcessedConnection
+        public ProcessedConnectionInfo ProcessedConnection
         {
             get;
             init;
         }
 
         /// <summary>The request as the middleware processed it.</summary>
-        public global::Jalnovik.DevTools.AspNetCore.ForwardedHeadersInfoResponse.ProcessedRequestInfo ProcessedRequest
+        public ProcessedRequestInfo ProcessedRequest
         {
             get;
             init;
@@ -34,21 +36,21 @@ namespace Jalnovik.DevTools.AspNetCore
         /// Init only stops the dictionary from being replaced, not from being changed. Record
         /// equality and with-copies share the same dictionary instance.
         /// </remarks>
-        public global::System.Collections.Generic.IDictionary<string, string> RawForwardedHeaders
+        public IDictionary<string, string> RawForwardedHeaders
         {
             get;
             init;
         }
 
         /// <summary>URL pieces derived from the processed scheme, host, path base, and path.</summary>
-        public global::Jalnovik.DevTools.AspNetCore.ForwardedHeadersInfoResponse.UrlInformation UrlInfo
+        public UrlInformation UrlInfo
         {
             get;
             init;
         }
 
         /// <summary>A summary of what the middleware did with the forwarded headers.</summary>
-        public global::Jalnovik.DevTools.AspNetCore.ForwardedHeadersInfoResponse.ForwardedHeadersDiagnostic Diagnostic
+        public ForwardedHeadersDiagnostic Diagnostic
         {
             get;
             init;
