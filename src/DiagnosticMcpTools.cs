@@ -64,7 +64,7 @@ public sealed class DiagnosticMcpTools
     /// scheme, host, path base, path, and assembly file locations.
     /// </returns>
     [McpServerTool(
-        Name = "diagnostic_app_info",
+        Name = DiagnosticMcpToolNames.AppInfo,
         Title = "Application info",
         ReadOnly = true, Idempotent = true, Destructive = false
     ),
@@ -85,7 +85,7 @@ public sealed class DiagnosticMcpTools
     /// </summary>
     /// <returns>A JSON object mapping each header name to its value.</returns>
     [McpServerTool(
-        Name = "diagnostic_request_headers",
+        Name = DiagnosticMcpToolNames.RequestHeaders,
         Title = "Request headers",
         ReadOnly = true, Idempotent = true, Destructive = false
     ),
@@ -106,7 +106,7 @@ public sealed class DiagnosticMcpTools
     /// </summary>
     /// <returns>JSON with a processed connection, a processed request, the raw forwarded headers, URL pieces, and a diagnostic summary.</returns>
     [McpServerTool(
-        Name = "diagnostic_forwarded_headers_info",
+        Name = DiagnosticMcpToolNames.ForwardedHeadersInfo,
         Title = "Forwarded headers info",
         ReadOnly = true, Idempotent = true, Destructive = false
     ),
@@ -123,7 +123,7 @@ public sealed class DiagnosticMcpTools
     /// </summary>
     /// <returns>Confirmation that the log entries were written.</returns>
     [McpServerTool(
-        Name = "diagnostic_simulate_logging",
+        Name = DiagnosticMcpToolNames.SimulateLogging,
         Title = "Simulate logging",
         ReadOnly = false, Idempotent = true, Destructive = false
     ),
@@ -136,7 +136,7 @@ public sealed class DiagnosticMcpTools
     /// </summary>
     /// <returns>Nothing; it raises an error.</returns>
     [McpServerTool(
-        Name = "diagnostic_throw_invalid_operation",
+        Name = DiagnosticMcpToolNames.ThrowInvalidOperation,
         Title = "Throw invalid operation",
         ReadOnly = true, Idempotent = true, Destructive = false
     ),
