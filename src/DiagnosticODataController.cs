@@ -241,7 +241,7 @@ public class DiagnosticODataController : ODataController
       this.logger.LogWarning("SetPriority action invoked without a valid priority parameter");
       return this.BadRequest(new ProblemDetails
         {
-        Status = 400,
+        Status = StatusCodes.Status400BadRequest,
         Title = "Priority parameter missing",
         Detail = "Request body must include an integer 'priority' property between 1 and 3."
         });
@@ -254,7 +254,7 @@ public class DiagnosticODataController : ODataController
       this.logger.LogWarning($"SetPriority action received invalid priority value: {priority}");
       return this.BadRequest(new ProblemDetails
         {
-        Status = 400,
+        Status = StatusCodes.Status400BadRequest,
         Title = "Invalid priority value",
         Detail = "Priority must be between 1 (High) and 3 (Low)."
         });
@@ -268,7 +268,7 @@ public class DiagnosticODataController : ODataController
       this.logger.LogWarning($"SetPriority action could not find diagnostic item with ID {id}");
       return this.NotFound(new ProblemDetails
         {
-        Status = 404,
+        Status = StatusCodes.Status404NotFound,
         Title = "Diagnostic item not found",
         Detail = $"No diagnostic item exists with ID {id}."
         });
@@ -296,7 +296,7 @@ public class DiagnosticODataController : ODataController
       this.logger.LogWarning($"Invalid priority value requested in GetItemsByPriority: {priority}");
       return this.BadRequest(new ProblemDetails
         {
-        Status = 400,
+        Status = StatusCodes.Status400BadRequest,
         Title = "Invalid priority value",
         Detail = "Priority must be between 1 (High) and 3 (Low)."
         });
