@@ -49,7 +49,7 @@ internal static class DiagnosticInfoBuilder
             }
         }
 
-        ForwardedHeadersInfoResponse response = new()
+        return new ForwardedHeadersInfoResponse
         {
             ProcessedConnection = new()
             {
@@ -83,7 +83,6 @@ internal static class DiagnosticInfoBuilder
                 PathBaseWasForwarded = forwardedHeaders.ContainsKey("X-Forwarded-Prefix")
             }
         };
-        return response;
     }
 
     /// <summary>
@@ -104,7 +103,7 @@ internal static class DiagnosticInfoBuilder
         string version = executingAssembly.GetName().Version?.ToString() ?? "Unknown";
 
         HttpRequest request = httpContext.Request;
-        AppInfoResponse info = new()
+        return new AppInfoResponse
         {
             ApplicationName = executingAssembly.GetName().Name,
             Version = version,
@@ -128,7 +127,6 @@ internal static class DiagnosticInfoBuilder
             IOCurrentDirectory = Directory.GetCurrentDirectory(),
             AppDomainBaseDirectory = AppDomain.CurrentDomain.BaseDirectory
         };
-        return info;
     }
 
     /// <summary>

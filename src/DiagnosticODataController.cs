@@ -306,8 +306,7 @@ public class DiagnosticODataController : ODataController
     // it again when EnableQuery writes the response.
     var items = DiagnosticODataController.SeedItems.Where(item => item.Priority == priority);
     var count = items.Count();
-    var queryableItems = items.AsQueryable();
     this.logger.LogInfo($"Invoking GetItemsByPriority OData function. Priority: {priority}, Count: {count}");
-    return this.Ok(queryableItems);
+    return this.Ok(items.AsQueryable());
     }
   }
