@@ -71,7 +71,7 @@ public class DiagnosticODataController : ODataController
   [HttpGet]
   [EnableQuery(PageSize = 20, MaxTop = 100, AllowedQueryOptions = AllowedQueryOptions.All)]
   [ProducesResponseType(typeof(IEnumerable<DiagnosticItem>), StatusCodes.Status200OK)]
-  public ActionResult<IQueryable<DiagnosticItem>> QueryAsync()
+  public ActionResult<IQueryable<DiagnosticItem>> Query()
     {
     this.logger.LogInfo($"Getting all diagnostic items. Total count: {DiagnosticODataController.SeedItems.Count}");
     // EnableQuery applies $filter, $orderby, $skip and $top to this queryable after the action
@@ -89,7 +89,7 @@ public class DiagnosticODataController : ODataController
   [EnableQuery]
   [ProducesResponseType(StatusCodes.Status200OK)]
   [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound, MediaTypeNames.Application.ProblemJson)]
-  public ActionResult<DiagnosticItem> ReadAsync([FromRoute] string id)
+  public ActionResult<DiagnosticItem> Read([FromRoute] string id)
     {
     this.logger.LogInfo($"Getting diagnostic item with ID: {id}");
     // Ids match without regard to case, so an upper-case id in the route still finds the stored
@@ -111,7 +111,7 @@ public class DiagnosticODataController : ODataController
   /// <returns>The created diagnostic item.</returns>
   [HttpPost]
   [ProducesResponseType(typeof(DiagnosticItem), StatusCodes.Status201Created)]
-  public ActionResult<DiagnosticItem> CreateAsync([FromBody] DiagnosticItem item)
+  public ActionResult<DiagnosticItem> Create([FromBody] DiagnosticItem item)
     {
     ArgumentNullException.ThrowIfNull(item);
     // The server always assigns the id and overwrites any id in the body. Format "D" gives the
@@ -133,7 +133,7 @@ public class DiagnosticODataController : ODataController
   [HttpPut("{id}")]
   [ProducesResponseType(typeof(DiagnosticItem), StatusCodes.Status200OK)]
   [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound, MediaTypeNames.Application.ProblemJson)]
-  public ActionResult<DiagnosticItem> ReplaceAsync([FromRoute] string id, [FromBody] DiagnosticItem updatedItem)
+  public ActionResult<DiagnosticItem> Replace([FromRoute] string id, [FromBody] DiagnosticItem updatedItem)
     {
     ArgumentNullException.ThrowIfNull(updatedItem);
     var index = DiagnosticODataController.SeedItems.FindIndex(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
@@ -191,7 +191,7 @@ public class DiagnosticODataController : ODataController
   [HttpDelete("{id}")]
   [ProducesResponseType(StatusCodes.Status204NoContent)]
   [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound, MediaTypeNames.Application.ProblemJson)]
-  public ActionResult DeleteAsync([FromRoute] string id)
+  public ActionResult Delete([FromRoute] string id)
     {
     var item = DiagnosticODataController.SeedItems.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
     if (item is null)
