@@ -35,7 +35,7 @@ public class DiagnosticODataController : ODataController
 
   // The list is static so it outlives each request's controller instance. Every request reads and
   // writes this same instance, and it lasts for the life of the process.
-  private static readonly List<DiagnosticItem> SeedItems = DiagnosticODataController.CreateSeedItems();
+  private static readonly List<DiagnosticItem> Items = DiagnosticODataController.CreateSeedItems();
 
   // Each call builds new objects, so ResetData never shares instances with items already handed
   // out. CreatedAt is taken from the time of the call, so after a reset Item 1 is ten days older
@@ -73,11 +73,11 @@ public class DiagnosticODataController : ODataController
   [ProducesResponseType(typeof(IEnumerable<DiagnosticItem>), StatusCodes.Status200OK)]
   public ActionResult<IQueryable<DiagnosticItem>> Query()
     {
-    this.logger.LogInfo($"Getting all diagnostic items. Total count: {DiagnosticODataController.SeedItems.Count}");
+    this.logger.LogInfo($"Getting all diagnostic items. Total count: {DiagnosticODataController.Items.Count}");
     // EnableQuery applies $filter, $orderby, $skip and $top to this queryable after the action
     // returns. PageSize 20 caps each response at 20 items and adds a next link. A $top above 100
     // is rejected.
-    return this.Ok(DiagnosticODataController.SeedItems.AsQueryable());
+    return this.Ok(DiagnosticODataController.Items.AsQueryable());
     }
 
   /// <summary>
@@ -94,7 +94,7 @@ public class DiagnosticODataController : ODataController
     this.logger.LogInfo($"Getting diagnostic item with ID: {id}");
     // Ids match without regard to case, so an upper-case id in the route still finds the stored
     // item. Every lookup in this controller uses the same comparison.
-    var item = DiagnosticODataController.SeedItems.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
+    var item = DiagnosticODataController.Items.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
     if (item is null)
       {
       this.logger.LogWarning($"Diagnostic item with ID {id} not found");
@@ -119,7 +119,7 @@ public class DiagnosticODataController : ODataController
     item.Id = Guid.CreateVersion7().ToString("D");
     // Any CreatedAt sent by the client is replaced with the server's time.
     item.CreatedAt = DateTime.UtcNow;
-    DiagnosticODataController.SeedItems.Add(item);
+    DiagnosticODataController.Items.Add(item);
     this.logger.LogInfo($"Created diagnostic item with ID: {item.Id}");
     return this.Created(item);
     }
@@ -136,7 +136,7 @@ public class DiagnosticODataController : ODataController
   public ActionResult<DiagnosticItem> Replace([FromRoute] string id, [FromBody] DiagnosticItem updatedItem)
     {
     ArgumentNullException.ThrowIfNull(updatedItem);
-    var index = DiagnosticODataController.SeedItems.FindIndex(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
+    var index = DiagnosticODataController.Items.FindIndex(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
     if (index < 0)
       {
       this.logger.LogWarning($"Diagnostic item with ID {id} not found for update");
@@ -148,7 +148,7 @@ public class DiagnosticODataController : ODataController
     updatedItem.Id = id;
     // The new object is written at the same index, so list order is kept. Properties left out of
     // the body take the type's defaults rather than the old values.
-    DiagnosticODataController.SeedItems[index] = updatedItem;
+    DiagnosticODataController.Items[index] = updatedItem;
     this.logger.LogInfo($"Updated diagnostic item with ID: {id}");
     // Updated lets the OData formatter answer with 204, or with 200 and the entity, depending on
     // the request's Prefer header.
@@ -167,7 +167,7 @@ public class DiagnosticODataController : ODataController
   public ActionResult<DiagnosticItem> Patch([FromRoute] string id, [FromBody] Delta<DiagnosticItem> delta)
     {
     ArgumentNullException.ThrowIfNull(delta);
-    var item = DiagnosticODataController.SeedItems.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
+    var item = DiagnosticODataController.Items.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
     if (item is null)
       {
       this.logger.LogWarning($"Diagnostic item with ID {id} not found for patch");
@@ -193,7 +193,7 @@ public class DiagnosticODataController : ODataController
   [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound, MediaTypeNames.Application.ProblemJson)]
   public ActionResult Delete([FromRoute] string id)
     {
-    var item = DiagnosticODataController.SeedItems.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
+    var item = DiagnosticODataController.Items.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
     if (item is null)
       {
       this.logger.LogWarning($"Diagnostic item with ID {id} not found for deletion");
@@ -201,7 +201,7 @@ public class DiagnosticODataController : ODataController
       }
 
     // The stored instance found above is removed by reference.
-    DiagnosticODataController.SeedItems.Remove(item);
+    DiagnosticODataController.Items.Remove(item);
     this.logger.LogInfo($"Deleted diagnostic item with ID: {id}");
     return this.NoContent();
     }
@@ -216,10 +216,10 @@ public class DiagnosticODataController : ODataController
     {
     // The list is emptied and refilled rather than replaced, because the field is readonly. Items
     // created since startup are dropped, and deleted seed items come back.
-    DiagnosticODataController.SeedItems.Clear();
-    DiagnosticODataController.SeedItems.AddRange(DiagnosticODataController.CreateSeedItems());
-    this.logger.LogInfo($"Reset diagnostic items data store. Item count: {DiagnosticODataController.SeedItems.Count}");
-    return this.Ok(new { Message = "Data store reset successfully", Count = DiagnosticODataController.SeedItems.Count });
+    DiagnosticODataController.Items.Clear();
+    DiagnosticODataController.Items.AddRange(DiagnosticODataController.CreateSeedItems());
+    this.logger.LogInfo($"Reset diagnostic items data store. Item count: {DiagnosticODataController.Items.Count}");
+    return this.Ok(new { Message = "Data store reset successfully", Count = DiagnosticODataController.Items.Count });
     }
 
   /// <summary>
@@ -262,7 +262,7 @@ public class DiagnosticODataController : ODataController
 
     // The priority is checked before the lookup, so a bad priority sent with an unknown id gets
     // 400, not 404.
-    var item = DiagnosticODataController.SeedItems.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
+    var item = DiagnosticODataController.Items.FirstOrDefault(i => string.Equals(i.Id, id, StringComparison.OrdinalIgnoreCase));
     if (item is null)
       {
       this.logger.LogWarning($"SetPriority action could not find diagnostic item with ID {id}");
@@ -304,7 +304,7 @@ public class DiagnosticODataController : ODataController
 
     // Where is deferred. Count runs the filter once for the log, and the returned queryable runs
     // it again when EnableQuery writes the response.
-    var items = DiagnosticODataController.SeedItems.Where(item => item.Priority == priority);
+    var items = DiagnosticODataController.Items.Where(item => item.Priority == priority);
     var count = items.Count();
     this.logger.LogInfo($"Invoking GetItemsByPriority OData function. Priority: {priority}, Count: {count}");
     return this.Ok(items.AsQueryable());
